@@ -875,8 +875,8 @@ class LauncherForm : Form
                 {
                     string arrow = videoAdvancedOpen ? "▾  " : "▸  ";
                     g.DrawString(arrow + rowDef.Label, selected ? rowBoldFont : rowFont, selected ? bGold : bTextMuted, new RectangleF(r.X + 12, r.Y, 180, r.Height), near);
-                    string statusText = videoAdvancedOpen ? "Hide advanced options" : renderer.Names[renderer.Index] + "  ·  VRR " + vrr.Names[vrr.Index];
-                    g.DrawString(statusText, metaFont, bTextFaint, new RectangleF(r.X + 190, r.Y, r.Width - 204, r.Height), far);
+                    string advancedText = videoAdvancedOpen ? "Hide advanced options" : renderer.Names[renderer.Index] + "  ·  VRR " + vrr.Names[vrr.Index];
+                    g.DrawString(advancedText, metaFont, bTextFaint, new RectangleF(r.X + 190, r.Y, r.Width - 204, r.Height), far);
                     continue;
                 }
 
