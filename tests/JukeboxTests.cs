@@ -126,10 +126,14 @@ public class JukeboxJobs
             {
                 editor.Show();
                 Label status = Reach.Get<Label>(editor, "status");
+                // The sound stand-in writes what is played beside its config.
+                string played = Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("ALSA_CONFIG_PATH")), "played.wav");
+                File.Delete(played);
                 Reach.Call(editor, "Play");
                 DateTime until = DateTime.Now.AddSeconds(20);
-                while (!status.Text.StartsWith("Playing") && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+                while (!(status.Text.StartsWith("Playing") && File.Exists(played)) && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
                 Assert.Equal("Playing Stage One  (stage_01.adx)", status.Text);
+                Assert.True(File.Exists(played));
                 Assert.NotNull(Reach.Get<object>(editor, "player"));
                 Reach.Call(editor, "Stop");
                 Assert.Null(Reach.Get<object>(editor, "player"));
