@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // Every test shares one game folder, the test output folder, so they run one at a time.
@@ -50,7 +52,7 @@ sealed class GameFolder : IDisposable
     }
 }
 
-// Private members, for the jobs that have no public door.
+// Private members, for the jobs that have no public door, and the forms' own loop.
 static class Reach
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -68,9 +70,11 @@ static class Reach
         return (T)type.GetField(name, Any).GetValue(target is Type ? null : target);
     }
 
-    public static void Set(object target, string name, object value)
+    // Runs the forms' timers and invokes until done says so.
+    public static void Pump(Func<bool> done)
     {
-        Type type = target as Type ?? target.GetType();
-        type.GetField(name, Any).SetValue(target is Type ? null : target, value);
+        DateTime until = DateTime.Now.AddSeconds(30);
+        while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(done());
     }
 }

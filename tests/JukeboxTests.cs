@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -130,8 +129,7 @@ public class JukeboxJobs
                 string played = Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("ALSA_CONFIG_PATH")), "played.wav");
                 File.Delete(played);
                 Reach.Call(editor, "Play");
-                DateTime until = DateTime.Now.AddSeconds(20);
-                while (!(status.Text.StartsWith("Playing") && File.Exists(played)) && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+                Reach.Pump(() => status.Text.StartsWith("Playing") && File.Exists(played));
                 Assert.Equal("Playing Stage One  (stage_01.adx)", status.Text);
                 Assert.True(File.Exists(played));
                 Assert.NotNull(Reach.Get<object>(editor, "player"));

@@ -15,13 +15,6 @@ public class LauncherJobs
     static void Press(LauncherForm form, Keys key) { Reach.Call(form, "Press", key, Keys.None, false); }
     static int Index(LauncherForm form, string row) { return Reach.Get<Row>(form, row).Index; }
 
-    // Runs the form's timers and invokes until done says so.
-    static void Pump(Func<bool> done)
-    {
-        DateTime until = DateTime.Now.AddSeconds(30);
-        while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
-        Assert.True(done());
-    }
 
     [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
     [DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr display, IntPtr window, int revert, IntPtr time);
@@ -31,11 +24,11 @@ public class LauncherJobs
     static void Focus(Form form)
     {
         form.Show();
-        Pump(() => form.Visible);
+        Reach.Pump(() => form.Visible);
         IntPtr display = XOpenDisplay(IntPtr.Zero);
         XSetInputFocus(display, form.Handle, 2, IntPtr.Zero);
         XCloseDisplay(display);
-        Pump(() => Form.ActiveForm == form);
+        Reach.Pump(() => Form.ActiveForm == form);
     }
 
     static string Disc(GameFolder folder, string name) { return folder.Write("private/discs/" + name, "a disc image"); }
@@ -102,8 +95,8 @@ public class LauncherJobs
             Reach.Call(form, "UseDisc", Disc(folder, "disc2.iso"), false);
             Press(form, Keys.Return);
             Assert.NotNull(Reach.Get<object>(form, "build"));
-            Pump(() => (Reach.Get<string>(form, "taskProgress") ?? "").Contains("Compiling"));
-            Pump(() => Reach.Get<object>(form, "build") == null);
+            Reach.Pump(() => (Reach.Get<string>(form, "taskProgress") ?? "").Contains("Compiling"));
+            Reach.Pump(() => Reach.Get<object>(form, "build") == null);
             Assert.True(Reach.Get<bool>(form, "built"));
             Assert.StartsWith("Build complete", Reach.Get<string>(form, "notice"));
             Assert.Contains("Linking", File.ReadAllText(folder.Path_("private", "build.log")));
@@ -138,12 +131,12 @@ public class LauncherJobs
         {
             form.Show();
             Reach.Call(form, "ImportDisc", Disc(folder, "doa3-music.iso"), null);
-            Pump(() => !Reach.Get<bool>(form, "detecting") && Reach.Get<object>(form, "build") == null);
+            Reach.Pump(() => !Reach.Get<bool>(form, "detecting") && Reach.Get<object>(form, "build") == null);
             Assert.Contains("DOA3", Reach.Get<Page[]>(form, "pages")[4].Info);
             Assert.True(File.Exists(folder.Path_("jukebox", "doa3", "tracks.txt")));
 
             Reach.Call(form, "ImportDisc", Disc(folder, "other.iso"), null);
-            Pump(() => !Reach.Get<bool>(form, "detecting"));
+            Reach.Pump(() => !Reach.Get<bool>(form, "detecting"));
             Assert.StartsWith("Choose a Dead or Alive 3, 4", Reach.Get<string>(form, "notice"));
             Assert.Null(Reach.Get<object>(form, "build"));
         }
@@ -157,7 +150,7 @@ public class LauncherJobs
         {
             Reach.Get<Row>(form, "voiceSetting").Index = 0;
             Reach.Call(form, "StartImport", Disc(folder, "doa4.iso"), true, false);
-            Pump(() => Reach.Get<object>(form, "build") == null);
+            Reach.Pump(() => Reach.Get<object>(form, "build") == null);
             Assert.Equal(2, Index(form, "voiceSetting"));
             Assert.True(File.Exists(folder.Path_("private", "doa4-voice-all", "zac", "selections", "zack_KO_01.wav")));
         }
