@@ -60,9 +60,13 @@ public class JukeboxJobs
     static List<Album> Albums(JukeboxEditor editor) { return Reach.Get<List<Album>>(editor, "albums"); }
     static DataGridView Slots(JukeboxEditor editor) { return Reach.Get<DataGridView>(editor, "slots"); }
 
-    static object Choice(JukeboxEditor editor, string label)
+    // Picks the labelled choice in a slot's drop-down as a user does; the grid commits it.
+    static void Pick(DataGridView slots, int row, string label)
     {
-        return ((DataGridViewComboBoxColumn)Slots(editor).Columns[1]).Items.Cast<object>().First(c => c.ToString() == label);
+        slots.CurrentCell = slots.Rows[row].Cells[1];
+        slots.BeginEdit(false);
+        ComboBox box = (ComboBox)slots.EditingControl;
+        box.SelectedItem = box.Items.Cast<object>().First(c => c.ToString() == label);
     }
 
     [Fact]
@@ -148,10 +152,14 @@ public class JukeboxJobs
             folder.Write("jukebox/assignments.txt", "title.adx\tDOA3\ttrack01.adx\n");
             using (JukeboxEditor editor = new JukeboxEditor())
             {
+                editor.Show();
                 DataGridView slots = Slots(editor);
                 Assert.Equal("DOA3  ·  Opening", slots.Rows[1].Cells[1].Value.ToString());
-                slots.Rows[0].Cells[1].Value = Choice(editor, "DOA1U  ·  B Theme");
-                slots.Rows[1].Cells[1].Value = Choice(editor, "The game's own music");
+                Pick(slots, 0, "DOA1U  ·  B Theme");
+                Pick(slots, 1, "The game's own music");
+                // Looking at a pick again and leaving it keeps it.
+                slots.CurrentCell = slots.Rows[0].Cells[1];
+                slots.BeginEdit(false);
                 // Another program writes the file meanwhile.
                 folder.Write("jukebox/assignments.txt", "title.adx\tDOA3\ttrack01.adx\nother.adx\tDOA3\ttrack01.adx\n");
                 Assert.True((bool)Reach.Call(editor, "Save"));

@@ -121,6 +121,17 @@ class JukeboxEditor : Form
         slots.CurrentCellDirtyStateChanged += (s, e) => {
             if (slots.IsCurrentCellDirty) slots.CommitEdit(DataGridViewDataErrorContexts.Commit);
         };
+        // The drop-down's text can't be parsed into a Choice: the value committed is the item picked.
+        slots.CellParsing += (s, e) => {
+            ComboBox box = slots.EditingControl as ComboBox;
+            if (box != null && box.SelectedItem is Choice) { e.Value = box.SelectedItem; e.ParsingApplied = true; }
+        };
+        // Mono's drop-down starts with no item chosen, which leaving the cell would commit: the
+        // cell's own item is chosen in it first.
+        slots.EditingControlShowing += (s, e) => {
+            ComboBox box = (ComboBox)e.Control;
+            box.SelectedIndex = box.FindStringExact(Convert.ToString(slots.CurrentCell.FormattedValue));
+        };
         // Keeps the grid's default error dialog from showing for a cell value it can't match.
         slots.DataError += (s, e) => { e.ThrowException = false; };
         assignPage.Controls.Add(slots);
@@ -534,6 +545,8 @@ class JukeboxEditor : Form
         if (loading || e.RowIndex < 0 || e.ColumnIndex != 1) return;
         string slot = (string)slots.Rows[e.RowIndex].Tag;
         Choice c = slots.Rows[e.RowIndex].Cells[1].Value as Choice;
+        // Mono raises no CellParsing and commits the drop-down's text: the pick is the box's item.
+        if (c == null && slots.EditingControl is ComboBox) c = ((ComboBox)slots.EditingControl).SelectedItem as Choice;
         // Marks the slot so Save writes it over whatever the file holds then.
         editedSlots.Add(slot);
         if (c == null || c.Track == null) assigned.Remove(slot);
