@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -76,5 +77,19 @@ static class Reach
         DateTime until = DateTime.Now.AddSeconds(30);
         while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
         Assert.True(done());
+    }
+
+    // Gives the answer to the message box that the next call opens, from the box's own loop.
+    public static void Answer(Form owner, DialogResult answer)
+    {
+        new Thread(() =>
+        {
+            for (int i = 0; i < 200 && !owner.IsDisposed; i++)
+            {
+                Thread.Sleep(50);
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.Visible);
+                if (box != null) { box.BeginInvoke(new Action(() => box.DialogResult = answer)); return; }
+            }
+        }) { IsBackground = true }.Start();
     }
 }

@@ -144,6 +144,33 @@ public class JukeboxJobs
     }
 
     [Fact]
+    public void ClosingWithANameOrAPickInProgressAsksAndSavesIt()
+    {
+        using (GameFolder folder = new GameFolder())
+        {
+            LayOut(folder);
+            Action<JukeboxEditor> typeName = editor =>
+            {
+                DataGridView grid = Reach.Get<DataGridView>(editor, "grid");
+                grid.CurrentCell = grid.Rows[1].Cells[1];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "Menu";
+            };
+            Action<JukeboxEditor> pick = editor => Pick(Slots(editor), 0, "DOA1U  ·  B Theme");
+            foreach (Action<JukeboxEditor> edit in new[] { typeName, pick })
+                using (JukeboxEditor editor = new JukeboxEditor())
+                {
+                    editor.Show();
+                    edit(editor);
+                    Reach.Answer(editor, DialogResult.Yes);
+                    editor.Close();
+                }
+            Assert.Contains("title.adx = Menu", File.ReadAllLines(folder.Path_("jukebox", "doa2u", "names.txt")));
+            Assert.Contains("stage_01.adx\tDOA1U\tb_theme.adx", File.ReadAllLines(folder.Path_("jukebox", "assignments.txt")));
+        }
+    }
+
+    [Fact]
     public void AssignmentsSaveOnlyTheEditedSlots()
     {
         using (GameFolder folder = new GameFolder())

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -72,26 +71,12 @@ public class VoiceJobs
                 Assert.Equal("ayane_KO_02.wav", File.ReadAllText(Path.Combine(Selections(folder), "ayane_HIT_LV1_01.wav")));
 
                 pools[3].List.SelectedIndex = 0;
-                Dismiss(editor);
+                Reach.Answer(editor, DialogResult.OK);
                 Reach.Call(editor, "MoveClips", pools[3], pools[2]);
                 Assert.Equal(new[] { "ayane_KO_01.wav" }, Listed(pools[3]));
                 Assert.Equal(16, Listed(pools[2]).Length);
             }
         }
-    }
-
-    // Closes the message box that the next call opens, from the box's own loop.
-    static void Dismiss(Form owner)
-    {
-        new Thread(() =>
-        {
-            for (int i = 0; i < 200; i++)
-            {
-                Thread.Sleep(50);
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.Visible);
-                if (box != null) { box.BeginInvoke(new Action(box.Close)); return; }
-            }
-        }) { IsBackground = true }.Start();
     }
 
     [Fact]

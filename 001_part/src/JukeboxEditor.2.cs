@@ -698,6 +698,9 @@ class JukeboxEditor : Form
 
     void AskToSave(object sender, FormClosingEventArgs e)
     {
+        // Commits a name still being typed or a pick, so it counts as a change.
+        if (grid.IsCurrentCellInEditMode) grid.EndEdit();
+        if (slots.IsCurrentCellInEditMode) slots.EndEdit();
         // Playback stops even when closing is then cancelled.
         Stop();
         if (!dirty) return;
