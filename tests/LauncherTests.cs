@@ -228,6 +228,22 @@ public class LauncherJobs
             finally { File.Delete(pad); }
         }
     }
+
+    [Fact]
+    public void TheWheelScrollsPastTheSelectedRowUntilAKeyMovesIt()
+    {
+        using (new GameFolder())
+        using (LauncherForm form = new LauncherForm(null))
+        {
+            form.Show();
+            Press(form, Keys.Tab); form.Refresh();                              // Video: Resolution, the top row
+            Reach.Call(form, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+            form.Refresh();
+            Assert.True(Reach.Get<float>(form, "scrollPx") > 0);
+            Press(form, Keys.Down); Press(form, Keys.Up);
+            Assert.Equal(0f, Reach.Get<float>(form, "scrollPx"));
+        }
+    }
 }
 
 public class LauncherRules

@@ -58,6 +58,7 @@ class LauncherForm : Form
     readonly string savedShape;
     int menu = 0, row = 0, scroll = 0;
     float scrollPx = 0, maxScrollPx = 0;
+    bool wheelScrolled = false;
     bool videoAdvancedOpen = false;
     bool inPage = true;
     int hoverTab = -1, hoverRow = -1, hoverSeg = -1;
@@ -364,7 +365,7 @@ class LauncherForm : Form
         totalHeight = y;
     }
 
-    void ClampScroll()
+    void ClampScroll(bool selectionMoved = true)
     {
         var rows = Rows;
         if (rows.Length == 0) { row = 0; scroll = 0; scrollPx = 0; maxScrollPx = 0; return; }
@@ -378,8 +379,11 @@ class LauncherForm : Form
         // A row with a section scrolls up far enough to show its header too.
         if (rows[row].Section != null) viewTop = Math.Max(0f, viewTop - SectionH);
         float viewBottom = tops[row] + CurrentRowH;
-        if (viewTop < scrollPx) scrollPx = viewTop;
-        else if (viewBottom > scrollPx + visible) scrollPx = viewBottom - visible;
+        // After a wheel scroll, paint only bounds the scroll; the next call that moves the
+        // selection brings the row into view again.
+        if (selectionMoved) wheelScrolled = false;
+        if (!wheelScrolled && viewTop < scrollPx) scrollPx = viewTop;
+        else if (!wheelScrolled && viewBottom > scrollPx + visible) scrollPx = viewBottom - visible;
         scrollPx = Math.Max(0f, Math.Min(scrollPx, maxScrollPx));
         scroll = (int)Math.Round(scrollPx);
     }
@@ -513,8 +517,10 @@ class LauncherForm : Form
         // never replaced.
         if (!settingsReadable) return;
         try { Game.SaveSettings(BuildSettings(forPlay)); }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
+        catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, "Your settings could not be saved:\n\n" + Game.RedactPrivate(error.Message), "Dead or Alive 2 Ultimate");
+        }
     }
 
     static Color Rgb(int r, int g, int b, int a = 255) { return Color.FromArgb(a, r, g, b); }
@@ -830,8 +836,8 @@ class LauncherForm : Form
             // Rows; clip to the row area so partial rows don't bleed into the header/footer
             var rows = Rows;
             // Clamping here keeps the selected row in view after any change to the rows, the page
-            // or the task bar height.
-            ClampScroll();
+            // or the task bar height, unless the wheel has scrolled since the selection moved.
+            ClampScroll(false);
             float[] yTops; float contentTotalH; ComputeRowLayout(rows, out yTops, out contentTotalH);
             int listStart = ListStartY, listBottom = ListBottom, currentRowH = CurrentRowH;
             bool showScrollbar = maxScrollPx > 1f;
@@ -1802,7 +1808,7 @@ class LauncherForm : Form
         if (maxScrollPx <= 0.5f) return;
         // One wheel notch moves 48 px whatever the size of Delta.
         float next = Math.Max(0f, Math.Min(maxScrollPx, scrollPx + (e.Delta > 0 ? -48 : 48)));
-        if (Math.Abs(next - scrollPx) > 0.5f) { scrollPx = next; scroll = (int)Math.Round(scrollPx); this.Invalidate(); }
+        if (Math.Abs(next - scrollPx) > 0.5f) { scrollPx = next; scroll = (int)Math.Round(scrollPx); wheelScrolled = true; this.Invalidate(); }
     }
 
     protected override void OnMouseLeave(EventArgs e)
