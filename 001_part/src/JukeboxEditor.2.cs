@@ -579,13 +579,14 @@ class JukeboxEditor : Form
         new Thread(() => {
             byte[] wav = null; string error = null;
             try { wav = Adx.ToWav(Bytes(track)); } catch (Exception e) { error = e.Message; }
-            BeginInvoke(new Action(() => {
+            // Once the window is closed BeginInvoke throws, and the decoded track is dropped.
+            try { BeginInvoke(new Action(() => {
                 if (id != playId) return;
                 if (wav == null) { status.Text = "Cannot play " + track.Name + ": " + error; return; }
                 player = new System.Media.SoundPlayer(new MemoryStream(wav));
                 player.Play();
                 status.Text = "Playing " + track.Name + "  (" + track.File + ")";
-            }));
+            })); } catch (InvalidOperationException) { }
         }) { IsBackground = true }.Start();
     }
 
