@@ -265,7 +265,7 @@ class LauncherForm : Form
         // Game, 1 Disc 2 ISO and 2 Build Game. PlayGame, UseDisc, PressPrimaryCta and FinishBuild
         // rely on these positions.
         row = built ? 0 : 1;
-        Text = "Dead or Alive 2 Ultimate";
+        Text = Game.Title;
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (ArgumentException) { }
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
@@ -460,7 +460,7 @@ class LauncherForm : Form
         if (error == null && installed && version != null)
         {
             MessageBox.Show(this, "Updated to " + version + ". The launcher restarts; the game builds again when it starts, which takes a few minutes.",
-                "Dead or Alive 2 Ultimate");
+                Game.Title);
             Process.Start(Application.ExecutablePath); Close(); return;
         }
         if (error != null) notice = error; else if (!quiet) notice = pending != null ? UpdateStatus() : "You have the latest version";
@@ -519,7 +519,7 @@ class LauncherForm : Form
         try { Game.SaveSettings(BuildSettings(forPlay)); }
         catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
         {
-            MessageBox.Show(this, "Your settings could not be saved:\n\n" + Game.RedactPrivate(error.Message), "Dead or Alive 2 Ultimate");
+            MessageBox.Show(this, "Your settings could not be saved:\n\n" + Game.RedactPrivate(error.Message), Game.Title);
         }
     }
 
@@ -822,7 +822,7 @@ class LauncherForm : Form
                 bool armed = resetArmedPage == menu && DateTime.UtcNow < resetArmedUntil;
                 string resetText = armed ? "Confirm Reset?" : "Reset Defaults";
                 float resetW = g.MeasureString(resetText, ctrlFont).Width + 24;
-                resetR = new RectangleF(932 - resetW, 56, resetW, 28);
+                resetR = new RectangleF(ContentRight - resetW, 56, resetW, 28);
                 using (var bg = RoundedRect(resetR.X, resetR.Y, resetR.Width, resetR.Height, 6f))
                 using (var fill = new SolidBrush(armed ? Rgb(229, 181, 123, 56) : hoverReset ? Rgb(255, 255, 255, 24) : Rgb(255, 255, 255, 12)))
                 using (var pen = new Pen(armed ? gold : hoverReset ? Rgb(255, 255, 255, 50) : Rgb(255, 255, 255, 24)))
@@ -1025,7 +1025,7 @@ class LauncherForm : Form
         if (!Game.IsIso(gameSource)) { notice = "Choose your Disc 2 ISO first"; return; }
         if (Game.Python == null)
         {
-            MessageBox.Show(this, "Install Python 3.12 or newer from https://www.python.org/downloads/windows/ and tick Add python.exe to PATH.", "Dead or Alive 2 Ultimate");
+            MessageBox.Show(this, Game.PythonMessage, Game.Title);
             return;
         }
         // A non-play save, so an unlisted aspect ratio stays in the file.
@@ -1045,7 +1045,7 @@ class LauncherForm : Form
     void CancelBuild(bool ask)
     {
         if (build == null || build.HasExited) return;
-        if (ask && MessageBox.Show(this, task == "build" ? "Stop the build?" : "Stop the import?", "Dead or Alive 2 Ultimate", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+        if (ask && MessageBox.Show(this, task == "build" ? "Stop the build?" : "Stop the import?", Game.Title, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         // Checked again after the question. The 500 ms timer keeps ticking while the message box
         // is open, so BuildTick may already have finished the process and cleared build.
         if (build == null || build.HasExited) return;
@@ -1084,7 +1084,7 @@ class LauncherForm : Form
         // Only one process runs through build at a time, and imports share it with the game build.
         if (build != null) { notice = "Wait for the " + (task != "build" ? "import" : "build") + " to finish"; return; }
         if (installing || detecting) { notice = "Wait for the current task to finish"; return; }
-        if (Game.Python == null) { MessageBox.Show(this, "Install Python 3.12 or newer from https://www.python.org/downloads/windows/ and tick Add python.exe to PATH.", "Dead or Alive 2 Ultimate"); return; }
+        if (Game.Python == null) { MessageBox.Show(this, Game.PythonMessage, Game.Title); return; }
         // A voice import leaves voicesNext alone. A soundtrack import sets it only when thenVoices
         // asks for DOA4 voices.
         if (!voices) voicesNext = thenVoices ? iso : null;
@@ -1197,7 +1197,7 @@ class LauncherForm : Form
                 notice = voices ? "Voice import failed; see private\\voice-import.log" : "Import failed; see private\\import.log";
                 // The message shows the last 8 output lines and the log path as returned by
                 // Game.RedactPrivate.
-                MessageBox.Show(this, "The import failed:\n\n" + string.Join("\n", report.Skip(Math.Max(0, report.Length - 8))) + "\n\nFull output: " + Game.RedactPrivate(log), "Dead or Alive 2 Ultimate");
+                MessageBox.Show(this, "The import failed:\n\n" + string.Join("\n", report.Skip(Math.Max(0, report.Length - 8))) + "\n\nFull output: " + Game.RedactPrivate(log), Game.Title);
             }
             return;
         }
@@ -1214,7 +1214,7 @@ class LauncherForm : Form
         else
         {
             notice = "Build failed; see private\\build.log";
-            MessageBox.Show(this, "The build failed:\n\n" + string.Join("\n", report.Skip(Math.Max(0, report.Length - 8))) + "\n\nFull output: " + Game.RedactPrivate(buildLog), "Dead or Alive 2 Ultimate");
+            MessageBox.Show(this, "The build failed:\n\n" + string.Join("\n", report.Skip(Math.Max(0, report.Length - 8))) + "\n\nFull output: " + Game.RedactPrivate(buildLog), Game.Title);
         }
     }
 
@@ -1225,7 +1225,7 @@ class LauncherForm : Form
         if (installing) { notice = "Wait for the update to finish"; e.Cancel = true; this.Invalidate(); return; }
         if (build != null && !build.HasExited)
         {
-            if (MessageBox.Show(this, task == "build" ? "Stop the build?" : "Stop the import?", "Dead or Alive 2 Ultimate", MessageBoxButtons.YesNo) != DialogResult.Yes) { e.Cancel = true; return; }
+            if (MessageBox.Show(this, task == "build" ? "Stop the build?" : "Stop the import?", Game.Title, MessageBoxButtons.YesNo) != DialogResult.Yes) { e.Cancel = true; return; }
             CancelBuild(false);
         }
         // A disc check still running is killed so it doesn't outlive the launcher.

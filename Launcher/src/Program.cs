@@ -62,11 +62,11 @@ internal static class Program
             // Returns error text, or null on success.
             string error = Game.Play();
             if (error != null)
-                MessageBox.Show(error, "Dead or Alive 2 Ultimate");
+                MessageBox.Show(error, Game.Title);
         }
         catch (Exception ex)
         {
-            MessageBox.Show(ex.Message, "Dead or Alive 2 Ultimate");
+            MessageBox.Show(ex.Message, Game.Title);
         }
     }
 }
