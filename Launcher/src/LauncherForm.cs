@@ -896,9 +896,8 @@ class LauncherForm : Form
                     var chip = new RectangleF(r.Right - chipW - 8, r.Y + (r.Height - 26) / 2, chipW, 26);
                     allSegments[i] = new[] { chip };
                     bool isBuild = rowDef.Action == "build" && build != null && task == "build";
-                    bool chipHover = hover;
-                    Color chipFill = isBuild ? (chipHover ? redLight : red) : (chipHover ? Rgb(229, 181, 123, 44) : (selected ? Rgb(255, 255, 255, 26) : Rgb(255, 255, 255, 16)));
-                    Color chipBorder = isBuild ? red : (chipHover ? Rgb(229, 181, 123, 150) : Rgb(255, 255, 255, 34));
+                    Color chipFill = isBuild ? (hover ? redLight : red) : (hover ? Rgb(229, 181, 123, 44) : (selected ? Rgb(255, 255, 255, 26) : Rgb(255, 255, 255, 16)));
+                    Color chipBorder = isBuild ? red : (hover ? Rgb(229, 181, 123, 150) : Rgb(255, 255, 255, 34));
                     using (var bg = RoundedRect(chip.X, chip.Y, chip.Width, chip.Height, 6f))
                     using (var fill = new SolidBrush(chipFill))
                     using (var border = new Pen(chipBorder))
@@ -939,10 +938,10 @@ class LauncherForm : Form
                 using (var groupBorder = new Pen(Rgb(255, 255, 255, 24)))
                 {
                     g.FillPath(groupFill, groupBg);
-                    float x = groupX; var groupN = n; var h = segH;
-                    for (int k = 0; k < groupN; k++)
+                    float x = groupX;
+                    for (int k = 0; k < n; k++)
                     {
-                        var seg = new RectangleF(x, groupY, sw[k], h);
+                        var seg = new RectangleF(x, groupY, sw[k], segH);
                         rects[k] = seg;
                         bool segSel = k == rowDef.Index, segHover = hover && hoverSeg == k;
                         if (segSel)

@@ -294,10 +294,7 @@ class VoiceEditor : Form
         menu.Items.Add("Play", null, delegate { Play(pool); });
         foreach (Pool other in pools)
             if (other != pool)
-            {
-                Pool target = other;
-                menu.Items.Add("Move to " + target.Title, null, delegate { MoveClips(pool, target); });
-            }
+                menu.Items.Add("Move to " + other.Title, null, delegate { MoveClips(pool, other); });
         menu.Items.Add("Remove", null, delegate { Remove(pool); });
         pool.List.ContextMenuStrip = menu;
         FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34, FlowDirection = FlowDirection.LeftToRight };
