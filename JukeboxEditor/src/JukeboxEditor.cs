@@ -276,17 +276,17 @@ class JukeboxEditor : Form
     Album LoadDoa1u()
     {
         Album a = new Album { Tab = "DOA1U", Title = "Dead or Alive Ultimate", Folder = "doa1u" };
-        Dictionary<string, string> on = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        try { foreach (string f in Directory.GetFiles(Path.Combine(disc, "DOA1", "Sound"))) on[Path.GetFileName(f)] = f; }
+        Dictionary<string, string> onDisc = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        try { foreach (string f in Directory.GetFiles(Path.Combine(disc, "DOA1", "Sound"))) onDisc[Path.GetFileName(f)] = f; }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
         HashSet<string> done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string[] pair in ReadNameLines(Path.Combine(jukebox, "doa1u", "names.txt"))) {
             string path;
             // A listed DOA1 file is kept even when its length can't be read. Unlisted files need a
             // readable length.
-            if (on.TryGetValue(pair[0], out path) && done.Add(pair[0])) a.Tracks.Add(Doa1Track(path, pair[1]));
+            if (onDisc.TryGetValue(pair[0], out path) && done.Add(pair[0])) a.Tracks.Add(Doa1Track(path, pair[1]));
         }
-        foreach (KeyValuePair<string, string> f in on.OrderBy(entry => entry.Key, StringComparer.OrdinalIgnoreCase)) {
+        foreach (KeyValuePair<string, string> f in onDisc.OrderBy(entry => entry.Key, StringComparer.OrdinalIgnoreCase)) {
             if (done.Contains(f.Key)) continue;
             Track t = Doa1Track(f.Value, StemLabel(f.Key));
             if (t.Seconds > 0) a.Tracks.Add(t);
@@ -533,8 +533,8 @@ class JukeboxEditor : Form
             // The cell's value must be one of the very Choice objects in the column's Items.
             // Choice has no Equals override, so a lookalike instance would not match. That is why
             // current is taken from all.
-            int add = slots.Rows.Add(t.Name, current);
-            slots.Rows[add].Tag = t.File;
+            int index = slots.Rows.Add(t.Name, current);
+            slots.Rows[index].Tag = t.File;
         }
         if (scrolled >= 0 && scrolled < slots.Rows.Count) slots.FirstDisplayedScrollingRowIndex = scrolled;
         loading = false;

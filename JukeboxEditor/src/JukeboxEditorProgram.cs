@@ -61,8 +61,8 @@ internal static class Adx {
         // samples.
         for (int at = start; done < samples && at + 18 * channels <= b.Length; at += 18 * channels) {
             if (b[at] == 0x80 && b[at + 1] == 0x01) break;       // CRI ADX's end of the stream
-            for (int c2 = 0; c2 < channels; c2++) {
-                int frame = at + c2 * 18;
+            for (int channel = 0; channel < channels; channel++) {
+                int frame = at + channel * 18;
                 int scale = (short)Be16(b, frame) + 1;
                 for (int i = 0; i < 32; i++) {
                     int d = b[frame + 2 + i / 2];
@@ -71,12 +71,12 @@ internal static class Adx {
                     int code = ((i & 1) != 0 ? d & 0xF : d >> 4) ^ 8;
                     // The coefficients carry 12 fraction bits, so the shift by 12 scales the
                     // prediction back; hist1a holds 2c at that scale.
-                    int f = (code - 8) * scale + ((hist1a * prev[c2, 0] + hist2a * prev[c2, 1]) >> 12);
+                    int f = (code - 8) * scale + ((hist1a * prev[channel, 0] + hist2a * prev[channel, 1]) >> 12);
                     f = f > 32767 ? 32767 : f < -32768 ? -32768 : f;
                     // The history stays per channel across frames, so prediction carries on
                     // through frame edges.
-                    prev[c2, 1] = prev[c2, 0]; prev[c2, 0] = f;
-                    one[i * channels + c2] = (short)f;
+                    prev[channel, 1] = prev[channel, 0]; prev[channel, 0] = f;
+                    one[i * channels + channel] = (short)f;
                 }
             }
             // The last frame is cut to the sample count; 100 samples write 32, 32, 32, then 4.

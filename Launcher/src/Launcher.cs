@@ -36,17 +36,17 @@ internal static class Game
     // under private/ is moved back there.
     public static string Jukebox()
     {
-        var old = Path.Combine(Root, "jukebox");
-        var target = Private("jukebox");
+        var folder = Path.Combine(Root, "jukebox");
+        var legacy = Private("jukebox");
         try
         {
             // Moved only when the copy beside the launcher is absent; a failed move is ignored and
             // the path beside the launcher is returned regardless.
-            if (!Directory.Exists(old) && Directory.Exists(target))
-                Directory.Move(target, old);
+            if (!Directory.Exists(folder) && Directory.Exists(legacy))
+                Directory.Move(legacy, folder);
         }
         catch (Exception) { }
-        return old;
+        return folder;
     }
 
     // Matches the user's home folder and user name inside paths.

@@ -297,8 +297,8 @@ class LauncherForm : Form
         float fit = Math.Min(work.Width * 0.92f / W, work.Height * 0.92f / H);
         // Example: 150% DPI on a 1920x1040 work area gives scale 1.5 and fit min(1.84, 1.77). The
         // result is 1.5 and a 1440x810 window.
-        float final_scale = Math.Max(1f, Math.Min(scale, fit));
-        return new Size((int)Math.Round(W * final_scale), (int)Math.Round(H * final_scale));
+        float finalScale = Math.Max(1f, Math.Min(scale, fit));
+        return new Size((int)Math.Round(W * finalScale), (int)Math.Round(H * finalScale));
     }
 
     void UpdateSceneScale()
@@ -903,8 +903,8 @@ class LauncherForm : Form
                     using (var border = new Pen(chipBorder))
                     { g.FillPath(fill, bg); g.DrawPath(border, bg); }
                     g.DrawString(verb, ctrlFont, isBuild ? Brushes.White : bText, chip, center);
-                    string trimmed = RowDetail(rowDef);
-                    if (trimmed != null) g.DrawString(trimmed, metaFont, bTextFaint, new RectangleF(r.X + 190, r.Y, Math.Max(20, chip.X - (r.X + 204)), r.Height), far);
+                    string detail = RowDetail(rowDef);
+                    if (detail != null) g.DrawString(detail, metaFont, bTextFaint, new RectangleF(r.X + 190, r.Y, Math.Max(20, chip.X - (r.X + 204)), r.Height), far);
                     continue;
                 }
 
@@ -1228,8 +1228,8 @@ class LauncherForm : Form
             CancelBuild(false);
         }
         // A disc check still running is killed so it doesn't outlive the launcher.
-        var onBoundDetector = detectProcess;
-        if (onBoundDetector != null) { try { if (!onBoundDetector.HasExited) onBoundDetector.Kill(); } catch (Exception) { } }
+        var detector = detectProcess;
+        if (detector != null) { try { if (!detector.HasExited) detector.Kill(); } catch (Exception) { } }
         // forPlay is true only when PlayGame set Tag. Any other close saves with an unlisted
         // aspect ratio kept.
         TrySaveSettings(Tag as string == "play");
