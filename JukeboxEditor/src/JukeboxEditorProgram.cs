@@ -45,7 +45,7 @@ internal static class Adx {
             throw new InvalidDataException("an ADX kind the preview cannot play");
 
         // The decoder's prediction coefficients, from the high-pass cutoff.
-        float a = (float)Math.Cos(6.28318530718 * cut / rate);
+        float a = (float)Math.Cos(2 * Math.PI * cut / rate);
         float b1 = 1.4142135f - a, b2 = 0.41421354f;
         float c = (b1 - (float)Math.Sqrt((b1 + b2) * (b1 - b2))) / b2;
         int hist1a = (short)(c * 8192), hist2a = (short)(c * c * -4096);
